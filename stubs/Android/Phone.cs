@@ -24,6 +24,7 @@ namespace Android.Runtime
         private static BlockingCollection<Action> s_oQueue;
         private static Thread s_oUiThread;
         private static Type s_oResource;
+        private static readonly ConcurrentDictionary<string, XDocument> s_oValues = new ConcurrentDictionary<string, XDocument>();
         internal static string DataDir;
         internal static Dictionary<string, string> Settings;
         internal static List<string[]> Devices;
@@ -249,8 +250,9 @@ namespace Android.Runtime
 
         internal static string GetValue(string sFile, string sName)
         {
-            XDocument oValues = XDocument.Load(Path.Combine(AppContext.BaseDirectory, "Resources", "values", sFile + ".xml"));
-            return oValues.Root.Elements().First(e => (string)e.Attribute("name") == sName).Value;
+            if (!s_oValues.ContainsKey(sFile))
+                s_oValues[sFile] = XDocument.Load(Path.Combine(AppContext.BaseDirectory, "Resources", "values", sFile + ".xml"));
+            return s_oValues[sFile].Root.Elements().First(e => (string)e.Attribute("name") == sName).Value;
         }
 
         internal static string GetText(string sValue)
