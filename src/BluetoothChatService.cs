@@ -1044,7 +1044,7 @@ namespace SymeVio
                                 {
                                     var fwmsg = _service._handler.ObtainMessage(8);
                                     Bundle data = new Bundle();
-                                    data.PutInt("firmware_transfer_pct", int.Parse((iNumToRead / iBlockLength).ToString()));
+                                    data.PutInt("firmware_transfer_pct", int.Parse(((iBlockLength - iNumToRead) * 100L / iBlockLength).ToString()));
                                     fwmsg.Data = data;
                                     _service._handler.SendMessage(fwmsg);
                                 }
@@ -1266,7 +1266,7 @@ namespace SymeVio
             {
                 try
                 {
-                    iNextValidationCode = _service.m_iValidationCode++;
+                    iNextValidationCode = _service.m_iValidationCode + 1;
 
                     if( iNextValidationCode >= 9999 )
                     {
