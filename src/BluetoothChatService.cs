@@ -257,7 +257,9 @@ namespace SymeVio
         /**
          * Indicate that the connection was lost and notify the UI Activity.
          */
+        [MethodImpl( MethodImplOptions.Synchronized )]
         public void ConnectionLost() {
+            if (_state == STATE_CONNECTED) { SetState(STATE_LISTEN); Start(); }
             SetState(STATE_LISTEN);
         }
 
