@@ -158,7 +158,10 @@ namespace Android.Runtime
 
         internal static void Post(Action oAction)
         {
-            s_oQueue.Add(oAction);
+            if (!s_oQueue.IsAddingCompleted)
+            {
+                s_oQueue.TryAdd(oAction);
+            }
         }
 
         internal static void Invoke(Action oAction)
