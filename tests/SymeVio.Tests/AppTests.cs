@@ -70,6 +70,17 @@ namespace SymeVio.Tests
             return (BitConverter.ToInt16(oRest, 2), BitConverter.ToInt16(oRest, 12), BitConverter.ToInt32(oRest, 4), System.Text.Encoding.UTF8.GetString(oRest, 16, oRest.Length - 20));
         }
 
+        // Boots with one unsent transaction and Machine One saved, and accepts the phone's connection as the Machine.
+        private TcpClient BootWithSavedMachine(string sName, string sPrefs)
+        {
+            TcpListener oListener = new TcpListener(IPAddress.Loopback, m_iMachinePort);
+            oListener.Start();
+            Boot("[{\"m_sName\":\"" + sName + "\"}]", "BTDeviceAddress=00:11:22:33:44:55\n" + sPrefs);
+            TcpClient oMachine = oListener.AcceptTcpClient();
+            oListener.Stop();
+            return oMachine;
+        }
+
         private static string WaitFor(string sText)
         {
             string sScreen = "";
@@ -158,11 +169,7 @@ namespace SymeVio.Tests
         [Fact]
         public void Send_UnsentTransactionGoesToTheSavedMachineAndItsAckMarksItSent()
         {
-            TcpListener oListener = new TcpListener(IPAddress.Loopback, m_iMachinePort);
-            oListener.Start();
-            Boot("[{\"m_sKey\":\"K2\",\"m_sName\":\"Jane Roe\"}]", "BTDeviceAddress=00:11:22:33:44:55\nValidationCode=5\n");
-            using TcpClient oMachine = oListener.AcceptTcpClient();
-            oListener.Stop();
+            using TcpClient oMachine = BootWithSavedMachine("Jane Roe", "ValidationCode=5\n");
             var oPacket = ReadPacket(oMachine.GetStream());
             Assert.Equal((2, 0x21, 6), (oPacket.iFC, oPacket.iSC, oPacket.iValidationCode));
             Assert.Contains("\"m_sName\":\"Jane Roe\"", oPacket.sData);
@@ -176,11 +183,7 @@ namespace SymeVio.Tests
         [Fact]
         public void Send_WithoutAckMarksTheTransactionInError()
         {
-            TcpListener oListener = new TcpListener(IPAddress.Loopback, m_iMachinePort);
-            oListener.Start();
-            Boot("[{\"m_sKey\":\"K3\",\"m_sName\":\"Jim Poe\"}]", "BTDeviceAddress=00:11:22:33:44:55\n");
-            using TcpClient oMachine = oListener.AcceptTcpClient();
-            oListener.Stop();
+            using TcpClient oMachine = BootWithSavedMachine("Jim Poe", "");
             ReadPacket(oMachine.GetStream());
             Thread.Sleep(31000);
             Assert.Contains("0: 1 | Error | Jim Poe", WaitFor("Error"));
