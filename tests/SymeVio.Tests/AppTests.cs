@@ -148,6 +148,8 @@ namespace SymeVio.Tests
             Assert.Equal((0x12, 0x33), Reply(Packet(2, 0x21, "{}", iDst: 2)));
             Assert.Equal((0x12, 0x33), Reply(Packet(2, 0x21, "{}", iDataLengthDelta: 1)));
             Assert.DoesNotContain(" 0: ", Phone.Execute("show"));
+            oStream.Write(new byte[] { 0xFF, 0x00, 0xAA, 0x55, 5, 0, 0, 0 });
+            Assert.Contains("-- toast: Invalid block length received: 5", WaitFor("-- toast"));
         }
 
         [Fact]
