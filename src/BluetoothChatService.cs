@@ -109,14 +109,14 @@ namespace SymeVio
                 connectedThread.Cancel(); connectedThread = null;
             }
 
+            SetState(STATE_LISTEN);
+
             // Start the thread to listen on a BluetoothServerSocket
             if( acceptThread == null )
             {
                 acceptThread = new AcceptThread(this);
                 acceptThread.Start();
             }
-
-            SetState(STATE_LISTEN);
         }
 
         /**
@@ -259,7 +259,7 @@ namespace SymeVio
          */
         [MethodImpl( MethodImplOptions.Synchronized )]
         public void ConnectionLost() {
-            if (_state == STATE_CONNECTED) { SetState(STATE_LISTEN); Start(); }
+            if (_state == STATE_CONNECTED) { Start(); }
             SetState(STATE_LISTEN);
         }
 

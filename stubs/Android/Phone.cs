@@ -158,9 +158,13 @@ namespace Android.Runtime
 
         internal static void Post(Action oAction)
         {
-            if (!s_oQueue.IsAddingCompleted)
+            try
             {
-                s_oQueue.TryAdd(oAction);
+                s_oQueue.Add(oAction);
+            }
+            catch (InvalidOperationException)
+            {
+                // The phone has shut down; a late message from a background thread has nowhere to go.
             }
         }
 
