@@ -44,6 +44,7 @@ namespace SymeVio
         // SymeVio DMPP Protocol terms
         private bool m_bWaitingForStatusResponse = false;
         private bool m_bWaitingForACK            = false;
+        private bool m_bNAKReceived              = false;
         private const int FC2_Request          = 0x0002;
         private const int FC17_ACK             = 0x0011;
         private const int FC18_NAK             = 0x0012;
@@ -307,7 +308,7 @@ namespace SymeVio
                     // If a connection was accepted
                     if( socket != null )
                     {
-                        lock( this )
+                        lock( _service )
                         {
                             switch( _service._state )
                             {
@@ -406,7 +407,7 @@ namespace SymeVio
                 }
 
                 // Reset the ConnectThread because we're done
-                lock( this )
+                lock( _service )
                 {
                     _service.connectThread = null;
                 }
@@ -666,6 +667,7 @@ namespace SymeVio
                                                         case FC18_NAK:
                                                             if( _service.m_bWaitingForACK )
                                                             {
+                                                                _service.m_bNAKReceived = true;
                                                                 _service.m_bWaitingForACK = false;
                                                             }
                                                             break;
@@ -705,8 +707,11 @@ namespace SymeVio
                         _service.ConnectionLost();
                         break;
                     }
-                    catch( Java.Lang.Exception )
-                    {}
+                    catch( Java.Lang.Exception ex )
+                    {
+                        _service.m_sLastError = "Error (" + MethodBase.GetCurrentMethod().DeclaringType.Name + "." + MethodBase.GetCurrentMethod().Name + "): " + ex.Message;
+                        _service._handler.ObtainMessage( 7, 1, -1, _service.m_sLastError ).SendToTarget();
+                    }
                 }
             }
 
@@ -1117,6 +1122,7 @@ namespace SymeVio
                     }
 
                     // Now that status message has been sent wait for a ACK packet response.
+                    _service.m_bNAKReceived = false;
                     _service.m_bWaitingForACK = true;
 
                     iSleepCount = ( iTimeoutSeconds * ( 1000 / iSleepMilliseconds ) );
@@ -1130,6 +1136,12 @@ namespace SymeVio
                     {
                         _service.m_sLastError = "Timeout waiting for ACK response.";
                         _service.m_bWaitingForACK = false;
+                        return 1;
+                    }
+
+                    if( _service.m_bNAKReceived == true )
+                    {
+                        _service.m_sLastError = "NAK response received.";
                         return 1;
                     }
                 }

@@ -133,8 +133,8 @@ namespace SymeVio
                 }
 
                 AudioTrack audioTrack = new AudioTrack(Android.Media.Stream.Music, SAMPLE_HZ,
-                    ChannelOut.Mono, Android.Media.Encoding.Pcm16bit, NUM_SAMPLES, AudioTrackMode.Static);
-                audioTrack.Write(audioData, 0, NUM_SAMPLES);
+                    ChannelOut.Mono, Android.Media.Encoding.Pcm16bit, 2 * NUM_SAMPLES, AudioTrackMode.Static);
+                audioTrack.Write(audioData, 0, 2 * NUM_SAMPLES);
                 audioTrack.Play();
             }
             catch (Exception)

@@ -25,7 +25,6 @@ namespace SymeVio
         protected override void OnCreate(Bundle savedInstanceState)
         {
             base.OnCreate(savedInstanceState);
-            base.OnCreate(savedInstanceState);
 
             ActionBar.SetTitle(Resource.String.actionbar_title_DeviceInfoActivity);
             ActionBar.SetDisplayHomeAsUpEnabled(true);
@@ -146,13 +145,21 @@ namespace SymeVio
                 {
                     m_sShellNum = sShellNum;
                     dlgShellNum.Dismiss();
-                    if (submitData(sShellNum, m_oAppPreferences.getDeviceId()) != 0)
-                        Common.makeAlert(this, "Submit Device Info Failed", m_sLastError);
-                    else
+                    // The submission goes over the network, so it runs off the UI thread.
+                    new System.Threading.Thread(() =>
                     {
-                        m_oAppPreferences.putDeviceInfoSubmitted(true);
-                        Common.makeAlert(this, "Device Info", sShellNum + " has been successfully submitted");
-                    }
+                        int iStatus = submitData(sShellNum, m_oAppPreferences.getDeviceId());
+                        RunOnUiThread(() =>
+                        {
+                            if (iStatus != 0)
+                                Common.makeAlert(this, "Submit Device Info Failed", m_sLastError);
+                            else
+                            {
+                                m_oAppPreferences.putDeviceInfoSubmitted(true);
+                                Common.makeAlert(this, "Device Info", sShellNum + " has been successfully submitted");
+                            }
+                        });
+                    }).Start();
                 }
                 else
                 {

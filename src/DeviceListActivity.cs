@@ -123,6 +123,11 @@ namespace SymeVio
             btAdapter.CancelDiscovery();
 
             var info = ((TextView)e.View).Text;
+            // The "none paired" and "none found" rows hold no device address.
+            if (info.ToString().IndexOf('\n') < 0)
+            {
+                return;
+            }
             var address = info.ToString().Substring(info.ToString().Length - 17);
 
             Intent intent = new Intent();

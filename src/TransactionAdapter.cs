@@ -261,11 +261,6 @@ namespace SymeVio
 				textView.SetText(oTransaction.getStringForStatus(Transaction.TransactionStatus.WaitingForResponse), TextView.BufferType.Normal);
 			}
 			linearLayout.AddView(textView);
-			view2 = new View(m_oContext);
-			layoutParams = new LinearLayout.LayoutParams(padding, -1);
-			view2.LayoutParameters = layoutParams;
-			view2.SetBackgroundColor(Color.LightGray);
-			linearLayout.AddView(view2);
 			if (!m_bHideNameColumn)
 			{
 				view2 = new View(m_oContext);

@@ -408,6 +408,16 @@ namespace Android.OS
         }
     }
 
+    // The UI thread is the main looper's; other threads have none.
+    public class Looper : Java.Lang.Object
+    {
+        public static Looper MainLooper { get; } = new Looper();
+        public static Looper MyLooper() { return Phone.IsUiThread() ? MainLooper : null; }
+    }
+
+    // Thrown, as on a phone, by a network call made on the UI thread.
+    public class NetworkOnMainThreadException : Java.Lang.Exception { }
+
     public static class BatteryManager
     {
         public const string ExtraStatus = "status";

@@ -168,9 +168,14 @@ namespace Android.Runtime
             }
         }
 
+        internal static bool IsUiThread()
+        {
+            return Thread.CurrentThread == s_oUiThread;
+        }
+
         internal static void Invoke(Action oAction)
         {
-            if (Thread.CurrentThread == s_oUiThread)
+            if (IsUiThread())
             {
                 oAction();
                 return;

@@ -193,6 +193,17 @@ namespace SymeVio.Tests
         }
 
         [Fact]
+        public void Send_NakMarksTheTransactionInError()
+        {
+            using TcpClient oMachine = BootWithSavedMachine("Kim Moe", "");
+            ReadPacket(oMachine.GetStream());
+            Thread.Sleep(300);
+            oMachine.GetStream().Write(Packet(0x12, 0x33));
+            Assert.Contains("0: 1 | Error | Kim Moe", WaitFor("Error"));
+            Assert.Contains("NAK response received.", File.ReadAllText(TransactionsFile));
+        }
+
+        [Fact]
         public void List_ShowsEachStatusFromTheTransactionFlags()
         {
             string sScreen = Boot("[{\"m_sName\":\"A\",\"m_bError\":true},{\"m_sName\":\"B\"},{\"m_sName\":\"C\",\"m_bSent\":true,\"m_bError\":true},"
@@ -254,7 +265,8 @@ namespace SymeVio.Tests
             Assert.Contains("[VersionNumber] TextView: Android.SymeVio v1", sScreen);
             Phone.Execute("click btnSubmitData");
             Phone.Execute("type SerialNumber SN-1");
-            Assert.Contains("-- dialog: Device Info: SN-1 has been successfully submitted", Phone.Execute("click btnSubmit"));
+            Phone.Execute("click btnSubmit");
+            Assert.Contains("-- dialog: Device Info: SN-1 has been successfully submitted", WaitFor("-- dialog"));
             Assert.Contains("SN-1", File.ReadAllText(sSubmissions));
             Assert.Contains("SC-9", File.ReadAllText(sSubmissions));
             Phone.Execute("ok");
@@ -275,7 +287,8 @@ namespace SymeVio.Tests
             Assert.Contains("-- toast: Serial Number is required to submit", Phone.Execute("click btnSubmit"));
             Phone.Execute("click btnSubmitData");
             Phone.Execute("type SerialNumber SN-1");
-            Assert.Contains("-- dialog: Submit Device Info Failed: Error (submitData): Refused:", Phone.Execute("click btnSubmit"));
+            Phone.Execute("click btnSubmit");
+            Assert.Contains("-- dialog: Submit Device Info Failed: Error (submitData): Refused:", WaitFor("-- dialog"));
             Phone.Shutdown();
             Boot(null, "", "none");
             Phone.Execute("click btnDeviceInfo");
