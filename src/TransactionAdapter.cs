@@ -104,7 +104,7 @@ namespace SymeVio
 
 		public override View GetView(int position, View convertView, ViewGroup parent)
 		{
-			string str;
+			string sStatus;
 			Transaction oTransaction = m_oTransactions.ElementAt(position);
 
 			View view;
@@ -112,39 +112,39 @@ namespace SymeVio
 			// another record's cells.
 			if (convertView == null)
             {
-				view = ((LayoutInflater)m_oContext.GetSystemService(Context.LayoutInflaterService)).Inflate(2131165193, parent, false);
+				view = ((LayoutInflater)m_oContext.GetSystemService(Context.LayoutInflaterService)).Inflate(Resource.Layout.transaction_row, parent, false);
 			}
             else
             {
 				view = convertView;
 			}
 
-			LinearLayout linearLayout = view.FindViewById<LinearLayout>(2131034168);
+			LinearLayout linearLayout = view.FindViewById<LinearLayout>(Resource.Id.transactionRow);
 			// The columns are rebuilt on every call because which columns exist depends on the
 			// current flags.
 			linearLayout.RemoveAllViews();
 			linearLayout.Invalidate();
 			TextView textView;
-			View view2;
+			View oSeparator;
 			LinearLayout.LayoutParams layoutParams;
-			int height = 1;
+			int iNumColumns = 1;
 			int width = 0;
 			// This is the width in pixels of each grey separator bar.
-			int padding = 4;
+			int iSeparatorWidth = 4;
 			
 			if (m_bShowPositionColumn)
 			{
-                height++;
+                iNumColumns++;
             }
 			
 			if (m_bShowDateColumn)
             {
-                height++;
+                iNumColumns++;
             }
 
 			if (!m_bHideNameColumn)
             {
-                height++;
+                iNumColumns++;
             }
 
 			// Text columns use width 0 with a weight, so the LinearLayout splits the spare width
@@ -153,15 +153,13 @@ namespace SymeVio
 			width = 0;
 			if (m_bShowPositionColumn)
 			{
-				view2 = new View(m_oContext);
-				// -1 is MATCH_PARENT, so each bar spans the row's height; the -2 below is
-				// WRAP_CONTENT.
-				layoutParams = new LinearLayout.LayoutParams(padding, -1);
-				view2.LayoutParameters = layoutParams;
-				view2.SetBackgroundColor(Color.LightGray);
-				linearLayout.AddView(view2);
+				oSeparator = new View(m_oContext);
+				layoutParams = new LinearLayout.LayoutParams(iSeparatorWidth, ViewGroup.LayoutParams.MatchParent);
+				oSeparator.LayoutParameters = layoutParams;
+				oSeparator.SetBackgroundColor(Color.LightGray);
+				linearLayout.AddView(oSeparator);
 				textView = new TextView(m_oContext);
-				layoutParams = new LinearLayout.LayoutParams(width, -2);
+				layoutParams = new LinearLayout.LayoutParams(width, ViewGroup.LayoutParams.WrapContent);
 				layoutParams.Weight = 1;
 				textView.LayoutParameters = layoutParams;
 				// The shown numbering starts at 1, while position starts at 0.
@@ -169,13 +167,13 @@ namespace SymeVio
 				linearLayout.AddView(textView);
 			}
 
-			view2 = new View(m_oContext);
-			layoutParams = new LinearLayout.LayoutParams(padding, -1);
-			view2.LayoutParameters = layoutParams;
-			view2.SetBackgroundColor(Color.LightGray);
-			linearLayout.AddView(view2);
+			oSeparator = new View(m_oContext);
+			layoutParams = new LinearLayout.LayoutParams(iSeparatorWidth, ViewGroup.LayoutParams.MatchParent);
+			oSeparator.LayoutParameters = layoutParams;
+			oSeparator.SetBackgroundColor(Color.LightGray);
+			linearLayout.AddView(oSeparator);
 			textView = new TextView(m_oContext);
-			layoutParams = new LinearLayout.LayoutParams(width, -1);
+			layoutParams = new LinearLayout.LayoutParams(width, ViewGroup.LayoutParams.MatchParent);
 			layoutParams.Weight = 5;
 			textView.LayoutParameters = layoutParams;
 			textView.Gravity = GravityFlags.CenterVertical;
@@ -214,23 +212,23 @@ namespace SymeVio
 							{
 								// Each status TextView is created new, so a colour appears only
 								// when it is set here and never carries over from a recycled row.
-								textView.SetBackgroundColor(parent.Resources.GetColor(2130837519));
+								textView.SetBackgroundColor(parent.Resources.GetColor(Resource.Color.no_hit));
 							}
 						}
 						else
 						{
 							if (oTransaction.getNewHit())
 							{
-								str = " ! " + oTransaction.getStringForStatus(Transaction.TransactionStatus.PossibleHit);
+								sStatus = " ! " + oTransaction.getStringForStatus(Transaction.TransactionStatus.PossibleHit);
 							}
 							else
 							{
-								str = oTransaction.getStringForStatus(Transaction.TransactionStatus.PossibleHit);
+								sStatus = oTransaction.getStringForStatus(Transaction.TransactionStatus.PossibleHit);
 							}
-							textView.SetText(str, TextView.BufferType.Normal);
+							textView.SetText(sStatus, TextView.BufferType.Normal);
 							if (m_bShowColors)
 							{
-								textView.SetBackgroundColor(parent.Resources.GetColor(2130837521));
+								textView.SetBackgroundColor(parent.Resources.GetColor(Resource.Color.possible_hit));
 							}
 						}
 					}
@@ -238,16 +236,16 @@ namespace SymeVio
 					{
 						if (oTransaction.getNewHit())
 						{
-							str = " ! " + oTransaction.getStringForStatus(Transaction.TransactionStatus.Hit);
+							sStatus = " ! " + oTransaction.getStringForStatus(Transaction.TransactionStatus.Hit);
 						}
 						else
 						{
-							str = oTransaction.getStringForStatus(Transaction.TransactionStatus.Hit);
+							sStatus = oTransaction.getStringForStatus(Transaction.TransactionStatus.Hit);
 						}
-						textView.SetText(str, TextView.BufferType.Normal);
+						textView.SetText(sStatus, TextView.BufferType.Normal);
 						if (m_bShowColors)
 						{
-							textView.SetBackgroundColor(parent.Resources.GetColor(2130837520));
+							textView.SetBackgroundColor(parent.Resources.GetColor(Resource.Color.hit));
 						}
 					}
 				}
@@ -263,61 +261,61 @@ namespace SymeVio
 			linearLayout.AddView(textView);
 			if (!m_bHideNameColumn)
 			{
-				view2 = new View(m_oContext);
-				layoutParams = new LinearLayout.LayoutParams(padding, -1);
-				view2.LayoutParameters = layoutParams;
-				view2.SetBackgroundColor(Color.LightGray);
-				linearLayout.AddView(view2);
-				TextView textView2 = new TextView(m_oContext);
-				layoutParams = new LinearLayout.LayoutParams(width, -2);
+				oSeparator = new View(m_oContext);
+				layoutParams = new LinearLayout.LayoutParams(iSeparatorWidth, ViewGroup.LayoutParams.MatchParent);
+				oSeparator.LayoutParameters = layoutParams;
+				oSeparator.SetBackgroundColor(Color.LightGray);
+				linearLayout.AddView(oSeparator);
+				TextView oNameText = new TextView(m_oContext);
+				layoutParams = new LinearLayout.LayoutParams(width, ViewGroup.LayoutParams.WrapContent);
 				layoutParams.Weight = 5;
-				textView2.LayoutParameters = layoutParams;
+				oNameText.LayoutParameters = layoutParams;
 				if (oTransaction == null)
 				{
-					textView2.SetText("", TextView.BufferType.Normal);
+					oNameText.SetText("", TextView.BufferType.Normal);
 				}
 				else
 				{
 					// getName falls back to the moniker when no name is set.
-					textView2.SetText(oTransaction.getName(), TextView.BufferType.Normal);
+					oNameText.SetText(oTransaction.getName(), TextView.BufferType.Normal);
 				}
-				linearLayout.AddView(textView2);
+				linearLayout.AddView(oNameText);
 			}
 			if (m_bShowDateColumn)
 			{
-				view2 = new View(m_oContext);
-				layoutParams = new LinearLayout.LayoutParams(padding, -1);
-				view2.LayoutParameters = layoutParams;
-				view2.SetBackgroundColor(Color.LightGray);
-				linearLayout.AddView(view2);
-				TextView textView2 = new TextView(m_oContext);
-				layoutParams = new LinearLayout.LayoutParams(width, -2);
+				oSeparator = new View(m_oContext);
+				layoutParams = new LinearLayout.LayoutParams(iSeparatorWidth, ViewGroup.LayoutParams.MatchParent);
+				oSeparator.LayoutParameters = layoutParams;
+				oSeparator.SetBackgroundColor(Color.LightGray);
+				linearLayout.AddView(oSeparator);
+				TextView oDateText = new TextView(m_oContext);
+				layoutParams = new LinearLayout.LayoutParams(width, ViewGroup.LayoutParams.WrapContent);
 				layoutParams.Weight = 5;
-				textView2.LayoutParameters = layoutParams;
+				oDateText.LayoutParameters = layoutParams;
 				if (oTransaction == null)
 				{
-					textView2.SetText("", TextView.BufferType.Normal);
+					oDateText.SetText("", TextView.BufferType.Normal);
 				}
 				else
 				{
 					// The custom format gives the month and day without leading zeros and the time
 					// in 24-hour form. "/" becomes the current culture's date separator, and an
 					// unset time prints DateTime.MinValue.
-					textView2.SetText(oTransaction.getDTCaptured().ToString("M/d HH:mm"), TextView.BufferType.Normal);
+					oDateText.SetText(oTransaction.getDTCaptured().ToString("M/d HH:mm"), TextView.BufferType.Normal);
 				}
-				linearLayout.AddView(textView2);
+				linearLayout.AddView(oDateText);
 			}
 
-			view2 = new View(m_oContext);
-			layoutParams = new LinearLayout.LayoutParams(padding, -1);
-			view2.LayoutParameters = layoutParams;
-			view2.SetBackgroundColor(Color.LightGray);
-			linearLayout.AddView(view2);
+			oSeparator = new View(m_oContext);
+			layoutParams = new LinearLayout.LayoutParams(iSeparatorWidth, ViewGroup.LayoutParams.MatchParent);
+			oSeparator.LayoutParameters = layoutParams;
+			oSeparator.SetBackgroundColor(Color.LightGray);
+			linearLayout.AddView(oSeparator);
 			// Odd positions, shown as rows 2, 4, 6 and so on, get the alternate background. The
 			// background is set on every call because a recycled view keeps the last one it had.
 			if (position % 2 == 1)
 			{
-				view.SetBackgroundColor(parent.Resources.GetColor(2130837506));
+				view.SetBackgroundColor(parent.Resources.GetColor(Resource.Color.alternate_row));
 			}
             else
             {

@@ -142,6 +142,9 @@ namespace Android.Views
 
         public class LayoutParams : Java.Lang.Object
         {
+            public const int MatchParent = -1;
+            public const int WrapContent = -2;
+
             public LayoutParams(int iWidth, int iHeight)
             {
                 Width = iWidth;
