@@ -467,7 +467,7 @@ namespace SymeVio
                 byte[] oErrorPacket = null;
                 byte[] oBuffer = new byte[1];
                 int iBytesAlreadyRead = 0;
-                bool bOneByteAlreadyRead = false;
+                bool bPacketFound = false;
                 int iHeaderLength = 0;
                 int iFC = 0;
                 int iValidationCode = 0;
@@ -484,15 +484,15 @@ namespace SymeVio
                         iBytesAlreadyRead = mmInStream.Read( oBuffer, 0, 1 );
 
                         // Check for response packet.
-                        iStatus = CheckForInputMessage( ref bOneByteAlreadyRead, ref oBytes, ( iBytesAlreadyRead > 0 ), oBuffer );
+                        iStatus = CheckForInputMessage( ref bPacketFound, ref oBytes, ( iBytesAlreadyRead > 0 ), oBuffer );
                         if( iStatus != 0 )
                         {
                             _service._handler.ObtainMessage( 7, iStatus, -1, _service.m_sLastError ).SendToTarget();
-                            bOneByteAlreadyRead = false;
+                            bPacketFound = false;
                         }
 
                         // If a packet was found ...
-                        if( bOneByteAlreadyRead == true )
+                        if( bPacketFound == true )
                         {
                             // Get header info
                             bValidHeader = false;
@@ -503,12 +503,12 @@ namespace SymeVio
                             if( iStatus != 0 )
                             {
                                 _service._handler.ObtainMessage( 7, iStatus, -1, _service.m_sLastError ).SendToTarget();
-                                bOneByteAlreadyRead = false;
+                                bPacketFound = false;
                             }
                             
                             iHeaderLength = BitConverter.ToInt16( oResponseBytes, 0 );
 
-                            if( bOneByteAlreadyRead == true )
+                            if( bPacketFound == true )
                             {
                                 // FC
                                 oResponseBytes = new byte[ 2 ];
@@ -516,12 +516,12 @@ namespace SymeVio
                                 if( iStatus != 0 )
                                 {
                                     _service._handler.ObtainMessage( 7, iStatus, -1, _service.m_sLastError ).SendToTarget();
-                                    bOneByteAlreadyRead = false;
+                                    bPacketFound = false;
                                 }
                                 
                                 iFC = BitConverter.ToInt16( oResponseBytes, 0 );
 
-                                if( bOneByteAlreadyRead == true )
+                                if( bPacketFound == true )
                                 {
                                     // ValidationCode
                                     oResponseBytes = new byte[ 4 ];
@@ -529,12 +529,12 @@ namespace SymeVio
                                     if( iStatus != 0 )
                                     {
                                         _service._handler.ObtainMessage( 7, iStatus, -1, _service.m_sLastError ).SendToTarget();
-                                        bOneByteAlreadyRead = false;
+                                        bPacketFound = false;
                                     }
                                 
                                     iValidationCode = BitConverter.ToInt32( oResponseBytes, 0 );
 
-                                    if( bOneByteAlreadyRead == true )
+                                    if( bPacketFound == true )
                                     {
                                         // DataLength
                                         oResponseBytes = new byte[ 4 ];
@@ -542,12 +542,12 @@ namespace SymeVio
                                         if( iStatus != 0 )
                                         {
                                             _service._handler.ObtainMessage( 7, iStatus, -1, _service.m_sLastError ).SendToTarget();
-                                            bOneByteAlreadyRead = false;
+                                            bPacketFound = false;
                                         }
                                 
                                         iDataLength = BitConverter.ToInt32( oResponseBytes, 0 );
 
-                                        if( bOneByteAlreadyRead == true )
+                                        if( bPacketFound == true )
                                         {                                    
                                             // SC
                                             oResponseBytes = new byte[ 4 ];
@@ -555,11 +555,11 @@ namespace SymeVio
                                             if( iStatus != 0 )
                                             {
                                                 _service._handler.ObtainMessage( 7, iStatus, -1, _service.m_sLastError ).SendToTarget();
-                                                bOneByteAlreadyRead = false;
+                                                bPacketFound = false;
                                             }                                
                                             iSC = BitConverter.ToInt16( oResponseBytes, 0 );
 
-                                            if( bOneByteAlreadyRead == true )
+                                            if( bPacketFound == true )
                                             {
                                                 // Destination
                                                 oResponseBytes = new byte[ 2 ];
@@ -567,7 +567,7 @@ namespace SymeVio
                                                 if( iStatus != 0 )
                                                 {
                                                     _service._handler.ObtainMessage( 7, iStatus, -1, _service.m_sLastError ).SendToTarget();
-                                                    bOneByteAlreadyRead = false;
+                                                    bPacketFound = false;
                                                 }                                
                                                 iDst = BitConverter.ToInt16( oResponseBytes, 0 );
 
@@ -578,7 +578,7 @@ namespace SymeVio
                                                     if( iStatus != 0 )
                                                     {
                                                         _service._handler.ObtainMessage( 7, iStatus, -1, _service.m_sLastError ).SendToTarget();
-                                                        bOneByteAlreadyRead = false;
+                                                        bPacketFound = false;
                                                     }
                                                 }
                                                 else if( IsValidFC( iFC ) == false )
@@ -587,7 +587,7 @@ namespace SymeVio
                                                     if( iStatus != 0 )
                                                     {
                                                         _service._handler.ObtainMessage( 7, iStatus, -1, _service.m_sLastError ).SendToTarget();
-                                                        bOneByteAlreadyRead = false;
+                                                        bPacketFound = false;
                                                     }
                                                 }                                        
                                                 else if( IsValidSC( iSC ) == false )
@@ -596,7 +596,7 @@ namespace SymeVio
                                                     if( iStatus != 0 )
                                                     {
                                                         _service._handler.ObtainMessage( 7, iStatus, -1, _service.m_sLastError ).SendToTarget();
-                                                        bOneByteAlreadyRead = false;
+                                                        bPacketFound = false;
                                                     }
                                                 }
                                                 else if( iDst != 1 )
@@ -605,7 +605,7 @@ namespace SymeVio
                                                     if( iStatus != 0 )
                                                     {
                                                         _service._handler.ObtainMessage( 7, iStatus, -1, _service.m_sLastError ).SendToTarget();
-                                                        bOneByteAlreadyRead = false;
+                                                        bPacketFound = false;
                                                     }
                                                 }
                                                 else if( iDataLength != ( oBytes.Length - iHeaderLength - 12 ) )
@@ -614,7 +614,7 @@ namespace SymeVio
                                                     if( iStatus != 0 )
                                                     {
                                                         _service._handler.ObtainMessage( 7, iStatus, -1, _service.m_sLastError ).SendToTarget();
-                                                        bOneByteAlreadyRead = false;
+                                                        bPacketFound = false;
                                                     }
                                                 }
                                                 else
@@ -715,7 +715,7 @@ namespace SymeVio
                 }
             }
 
-            private int CheckForInputMessage( ref bool bExist, ref byte[] oMessageBytes, bool bOneByteAlreadyRead, byte[] oBytesAlreadyBytes )
+            private int CheckForInputMessage( ref bool bExist, ref byte[] oMessageBytes, bool bOneByteAlreadyRead, byte[] oBytesAlreadyRead )
             {
                 bool bFoundSTAP   = false;
                 bool bAfterHeader = false;
@@ -728,7 +728,7 @@ namespace SymeVio
                     bExist = false;
 
                     // Read for STAP
-                    if( ReadForSTAP( ref bFoundSTAP, ref oMessageBytes, bOneByteAlreadyRead, oBytesAlreadyBytes ) != 0 )
+                    if( ReadForSTAP( ref bFoundSTAP, ref oMessageBytes, bOneByteAlreadyRead, oBytesAlreadyRead ) != 0 )
                     {
                         return 1;
                     }
@@ -792,7 +792,7 @@ namespace SymeVio
                 return 0;
             }
 
-            private int ReadForSTAP( ref bool bFoundSTAP, ref byte[] oMessageBytes, bool bOneByteAlreadyRead, byte[] oBytesAlreadyBytes )
+            private int ReadForSTAP( ref bool bFoundSTAP, ref byte[] oMessageBytes, bool bOneByteAlreadyRead, byte[] oBytesAlreadyRead )
             {
                 int iMaxUnsuccessfulCounts = 10;
                 int iUnsuccessfulCount = 1;
@@ -820,7 +820,7 @@ namespace SymeVio
                                     if( bOneByteAlreadyRead == true )
                                     {
                                         bOneByteAlreadyRead = false;
-                                        inbuffer[ 0 ] = oBytesAlreadyBytes[ 0 ];
+                                        inbuffer[ 0 ] = oBytesAlreadyRead[ 0 ];
                                     }
                                     else
                                     {
@@ -1051,7 +1051,7 @@ namespace SymeVio
                                 {
                                     var fwmsg = _service._handler.ObtainMessage(8);
                                     Bundle data = new Bundle();
-                                    data.PutInt("firmware_transfer_pct", int.Parse(((iBlockLength - iNumToRead) * 100L / iBlockLength).ToString()));
+                                    data.PutInt("firmware_transfer_pct", (int)((iBlockLength - iNumToRead) * 100L / iBlockLength));
                                     fwmsg.Data = data;
                                     _service._handler.SendMessage(fwmsg);
                                 }
@@ -1199,7 +1199,7 @@ namespace SymeVio
 
                     // BlockLength
                     sLogMsg = "e";
-                    oBytes = BitConverter.GetBytes( Convert.ToInt32( iPacketSize ) );
+                    oBytes = BitConverter.GetBytes( iPacketSize );
                     sLogMsg = "e1 (oBytes.Length = " + oBytes.Length + ")";
                     sLogMsg = "e2";
                     oMessage[ 4 ] = oBytes[ 0 ];
@@ -1224,7 +1224,7 @@ namespace SymeVio
 
                     // ValidationCode
                     sLogMsg = "h";
-                    oBytes = BitConverter.GetBytes( Convert.ToInt32( iValidationCode ) );
+                    oBytes = BitConverter.GetBytes( iValidationCode );
                     oMessage[ 12 ] = oBytes[ 0 ];
                     oMessage[ 13 ] = oBytes[ 1 ];
                     oMessage[ 14 ] = oBytes[ 2 ];
@@ -1232,7 +1232,7 @@ namespace SymeVio
 
                     // DataLength
                     sLogMsg = "i";
-                    oBytes = BitConverter.GetBytes( Convert.ToInt32( iDataLength ) );
+                    oBytes = BitConverter.GetBytes( iDataLength );
                     oMessage[ 16 ] = oBytes[ 0 ];
                     oMessage[ 17 ] = oBytes[ 1 ];
                     oMessage[ 18 ] = oBytes[ 2 ];
