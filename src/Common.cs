@@ -22,7 +22,7 @@ namespace SymeVio
 
         public static void doGC()
         {
-            System.GC.Collect(1); ;
+            System.GC.Collect(1);
         }
 
         public static void logMsg(string sMsg)

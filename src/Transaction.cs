@@ -228,56 +228,56 @@ namespace SymeVio
         /// </summary>
         public string getStringForStatus(Transaction.TransactionStatus oStatus)
         {
-            string str = "Unknown";
+            string sStatus = "Unknown";
             switch (oStatus)
             {
                 case Transaction.TransactionStatus.WaitingToSend:
                     {
-                        str = "Waiting to Send";
+                        sStatus = "Waiting to Send";
                         break;
                     }
                 case Transaction.TransactionStatus.WaitingForResponse:
                     {
-                        str = "Waiting for Response";
+                        sStatus = "Waiting for Response";
                         break;
                     }
                 case Transaction.TransactionStatus.Hit:
                     {
-                        str = "Hit";
+                        sStatus = "Hit";
                         break;
                     }
                 case Transaction.TransactionStatus.PossibleHit:
                     {
-                        str = "Possible Hit";
+                        sStatus = "Possible Hit";
                         break;
                     }
                 case Transaction.TransactionStatus.NewHit:
                     {
-                        str = "New Hit";
+                        sStatus = "New Hit";
                         break;
                     }
                 case Transaction.TransactionStatus.NoHit:
                     {
-                        str = "No Hit";
+                        sStatus = "No Hit";
                         break;
                     }
                 case Transaction.TransactionStatus.Sending:
                     {
-                        str = "Sending";
+                        sStatus = "Sending";
                         break;
                     }
                 case Transaction.TransactionStatus.Error:
                     {
-                        str = "Error";
+                        sStatus = "Error";
                         break;
                     }
                 case Transaction.TransactionStatus.Complete:
                     {
-                        str = "Prints Sent";
+                        sStatus = "Prints Sent";
                         break;
                     }
             }
-            return str;
+            return sStatus;
         }
 
         public void setPending(bool value)
