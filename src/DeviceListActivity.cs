@@ -143,11 +143,11 @@ namespace SymeVio
         /// </summary>
         public class Receiver : BroadcastReceiver
         {
-            private Activity _chat;
+            private Activity _activity;
 
-            public Receiver(Activity chat)
+            public Receiver(Activity activity)
             {
-                _chat = chat;
+                _activity = activity;
             }
 
             public override void OnReceive(Context context, Intent intent)
@@ -164,11 +164,11 @@ namespace SymeVio
                 }
                 else if (action == BluetoothAdapter.ActionDiscoveryFinished)
                 {
-                    _chat.SetProgressBarIndeterminateVisibility(false);
-                    _chat.SetTitle(Resource.String.select_device);
+                    _activity.SetProgressBarIndeterminateVisibility(false);
+                    _activity.SetTitle(Resource.String.select_device);
                     if (newDevicesArrayAdapter.Count == 0)
                     {
-                        string noDevices = _chat.Resources.GetText(Resource.String.none_found).ToString();
+                        string noDevices = _activity.Resources.GetText(Resource.String.none_found).ToString();
                         newDevicesArrayAdapter.Add(noDevices);
                     }
                 }
