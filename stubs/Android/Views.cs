@@ -71,7 +71,7 @@ namespace Android.Views
         public Context Context { get; }
         public Android.Content.Res.Resources Resources { get { return Context.Resources; } }
         public int Id { get; set; }
-        public ViewGroup.LayoutParams LayoutParameters { get; set; } = new ViewGroup.LayoutParams(-1, -2);
+        public ViewGroup.LayoutParams LayoutParameters { get; set; } = new ViewGroup.LayoutParams(ViewGroup.LayoutParams.MatchParent, ViewGroup.LayoutParams.WrapContent);
         public ViewStates Visibility { get; set; }
         public bool Enabled { get; set; } = true;
         public float TranslationX { get; set; }
